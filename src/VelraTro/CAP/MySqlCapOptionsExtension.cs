@@ -15,6 +15,8 @@ namespace VelraTro.CAP
         {
             // Each RemoveAll runs before the matching Add so that resolving the service returns
             // this implementation and not an earlier one.
+            services.TryAddSingleton<Abstractions.IMessagePacker, JsonMessagePacker>();
+
             services.RemoveAll<DotNetCore.CAP.IStorage>();
             services.AddSingleton<DotNetCore.CAP.IStorage, MySqlStorage>();
 
