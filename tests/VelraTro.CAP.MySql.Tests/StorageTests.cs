@@ -14,14 +14,7 @@ namespace VelraTro.CAP.MySql.Tests
             using var provider = TestHost.Build();
             Assert.Equal(2, TestHost.Query<int>("SELECT COUNT(*) FROM information_schema.tables WHERE table_schema=DATABASE() AND table_name IN ('cap.published','cap.received')"));
 
-            var received = TestHost.NewReceived(TestHost.NewContent());
-            provider.GetRequiredService<IStorageConnection>().StoreReceivedMessage(received);
-            var published = TestHost.NewPublished(TestHost.NewContent());
-            using (var scope = provider.CreateScope())
-            {
-                await scope.ServiceProvider.GetRequiredService<ICallbackPublisher>().PublishCallbackAsync(published);
-            }
-
+            var (_, published, received) = await TestHost.StoreBoth(provider);
             TestHost.Execute("UPDATE `cap.received` SET `StatusName`='Running' WHERE `Id`=@Id", new { received.Id });
             TestHost.Execute("UPDATE `cap.published` SET `StatusName`='Running' WHERE `Id`=@Id", new { published.Id });
             await provider.GetRequiredService<IStorage>().InitializeAsync(default);

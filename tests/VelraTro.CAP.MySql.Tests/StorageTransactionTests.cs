@@ -14,7 +14,7 @@ namespace VelraTro.CAP.MySql.Tests
         public async Task UpdateMessageAsync_writes_the_message_state()
         {
             using var provider = TestHost.Build();
-            var (connection, published, received) = await StoreBoth(provider);
+            var (connection, published, received) = await TestHost.StoreBoth(provider);
             var expiresAt = new DateTime(2030, 1, 2, 3, 4, 5);
             published.Retries = received.Retries = 3;
             published.Content = received.Content = "{\"Done\":true}";
@@ -37,7 +37,7 @@ namespace VelraTro.CAP.MySql.Tests
         public async Task IsSucceededAsync_claims_a_scheduled_or_failed_message()
         {
             using var provider = TestHost.Build();
-            var (connection, published, received) = await StoreBoth(provider);
+            var (connection, published, received) = await TestHost.StoreBoth(provider);
             TestHost.Execute("UPDATE `cap.received` SET `StatusName`=@StatusName,`Cost`=7 WHERE `Id`=@Id", new { received.Id, StatusName = StatusName.Failed });
 
             using var transaction = (StorageTransactionBase)connection.CreateTransaction();
@@ -57,19 +57,6 @@ namespace VelraTro.CAP.MySql.Tests
 
             TestHost.Execute($"UPDATE `{table}` SET `StatusName`=@StatusName WHERE `Id`=@Id", new { Id = id, StatusName = StatusName.Succeeded });
             Assert.True(await claim());
-        }
-
-        private static async Task<(IStorageConnection, CapPublishedMessage, CapReceivedMessage)> StoreBoth(ServiceProvider provider)
-        {
-            var connection = provider.GetRequiredService<IStorageConnection>();
-            var received = TestHost.NewReceived(TestHost.NewContent());
-            connection.StoreReceivedMessage(received);
-
-            var published = TestHost.NewPublished(TestHost.NewContent());
-            using var scope = provider.CreateScope();
-            await scope.ServiceProvider.GetRequiredService<ICallbackPublisher>().PublishCallbackAsync(published);
-
-            return (connection, published, received);
         }
     }
 }

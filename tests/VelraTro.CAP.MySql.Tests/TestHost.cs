@@ -1,6 +1,7 @@
 using System;
 using System.Text.Json;
 using System.Threading;
+using System.Threading.Tasks;
 using Dapper;
 using DotNetCore.CAP;
 using DotNetCore.CAP.Models;
@@ -75,6 +76,22 @@ namespace VelraTro.CAP.MySql.Tests
         public static CapReceivedMessage NewReceived(string content)
         {
             return new CapReceivedMessage { Id = NextId(), Name = "test.received", Group = "tests", Content = content, Added = DateTime.Now, StatusName = StatusName.Scheduled };
+        }
+
+        /// <summary>
+        /// Stores a new received message and publishes a new callback message, both Scheduled.
+        /// </summary>
+        public static async Task<(IStorageConnection, CapPublishedMessage, CapReceivedMessage)> StoreBoth(ServiceProvider provider)
+        {
+            var connection = provider.GetRequiredService<IStorageConnection>();
+            var received = NewReceived(NewContent());
+            connection.StoreReceivedMessage(received);
+
+            var published = NewPublished(NewContent());
+            using var scope = provider.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<ICallbackPublisher>().PublishCallbackAsync(published);
+
+            return (connection, published, received);
         }
 
         public static T Query<T>(string sql, object param = null)
