@@ -40,7 +40,7 @@ namespace VelraTro.CAP.MySql.Tests
 
             foreach (var (retries, statusName, taken) in TestHost.EndCases)
             {
-                TestHost.Execute("UPDATE `cap.published` SET `Retries`=@Retries,`StatusName`=@StatusName WHERE `Id`=@Id", new { first.Id, Retries = retries, StatusName = statusName });
+                TestHost.SetState("cap.published", first.Id, statusName, retries);
                 var repeat = TestHost.NewPublished(content);
                 await callback.PublishCallbackAsync(repeat);
 

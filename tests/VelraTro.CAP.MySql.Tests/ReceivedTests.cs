@@ -31,7 +31,7 @@ namespace VelraTro.CAP.MySql.Tests
 
             foreach (var (retries, statusName, taken) in TestHost.EndCases)
             {
-                TestHost.Execute("UPDATE `cap.received` SET `Retries`=@Retries,`StatusName`=@StatusName WHERE `Id`=@Id", new { first.Id, Retries = retries, StatusName = statusName });
+                TestHost.SetState("cap.received", first.Id, statusName, retries);
                 repeat = TestHost.NewReceived(content);
                 connection.StoreReceivedMessage(repeat);
 

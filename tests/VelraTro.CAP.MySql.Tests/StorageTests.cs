@@ -15,12 +15,12 @@ namespace VelraTro.CAP.MySql.Tests
             Assert.Equal(2, TestHost.Query<int>("SELECT COUNT(*) FROM information_schema.tables WHERE table_schema=DATABASE() AND table_name IN ('cap.published','cap.received')"));
 
             var (_, published, received) = await TestHost.StoreBoth(provider);
-            TestHost.Execute("UPDATE `cap.received` SET `StatusName`='Running' WHERE `Id`=@Id", new { received.Id });
-            TestHost.Execute("UPDATE `cap.published` SET `StatusName`='Running' WHERE `Id`=@Id", new { published.Id });
+            TestHost.SetState("cap.received", received.Id, "Running");
+            TestHost.SetState("cap.published", published.Id, "Running");
             await provider.GetRequiredService<IStorage>().InitializeAsync(default);
 
-            Assert.Equal(StatusName.Scheduled, TestHost.Query<string>("SELECT `StatusName` FROM `cap.received` WHERE `Id`=@Id", new { received.Id }));
-            Assert.Equal(StatusName.Scheduled, TestHost.Query<string>("SELECT `StatusName` FROM `cap.published` WHERE `Id`=@Id", new { published.Id }));
+            Assert.Equal(StatusName.Scheduled, TestHost.StatusOf("cap.received", received.Id));
+            Assert.Equal(StatusName.Scheduled, TestHost.StatusOf("cap.published", published.Id));
         }
 
         [Fact]

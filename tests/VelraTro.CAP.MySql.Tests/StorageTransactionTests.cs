@@ -48,14 +48,13 @@ namespace VelraTro.CAP.MySql.Tests
 
         private static async Task AssertClaimed(string table, long id, Func<Task<bool>> claim)
         {
-            var statusSql = $"SELECT `StatusName` FROM `{table}` WHERE `Id`=@Id";
             Assert.False(await claim());
-            Assert.Equal("Running", TestHost.Query<string>(statusSql, new { Id = id }));
+            Assert.Equal("Running", TestHost.StatusOf(table, id));
 
             await claim();
-            Assert.Equal("Running", TestHost.Query<string>(statusSql, new { Id = id }));
+            Assert.Equal("Running", TestHost.StatusOf(table, id));
 
-            TestHost.Execute($"UPDATE `{table}` SET `StatusName`=@StatusName WHERE `Id`=@Id", new { Id = id, StatusName = StatusName.Succeeded });
+            TestHost.SetState(table, id, StatusName.Succeeded);
             Assert.True(await claim());
         }
     }

@@ -100,6 +100,19 @@ namespace VelraTro.CAP.MySql.Tests
             return connection.QueryFirstOrDefault<T>(sql, param);
         }
 
+        /// <summary>
+        /// Sets a stored message's Retries and StatusName, as an earlier run would leave them.
+        /// </summary>
+        public static void SetState(string table, long id, string statusName, int retries = 0)
+        {
+            Execute($"UPDATE `{table}` SET `Retries`=@Retries,`StatusName`=@StatusName WHERE `Id`=@Id", new { Id = id, Retries = retries, StatusName = statusName });
+        }
+
+        public static string StatusOf(string table, long id)
+        {
+            return Query<string>($"SELECT `StatusName` FROM `{table}` WHERE `Id`=@Id", new { Id = id });
+        }
+
         public static void Execute(string sql, object param = null)
         {
             using var connection = new MySqlConnection(ConnectionString);
