@@ -29,6 +29,13 @@ namespace VelraTro.CAP.MySql.Tests
             connection.StoreReceivedMessage(repeat);
             Assert.Equal(first.Id, repeat.Id);
 
+            // The same message delivered to another group is that group's own row.
+            var otherGroup = TestHost.NewReceived(content);
+            otherGroup.Group = "other-tests";
+            var otherGroupId = otherGroup.Id;
+            connection.StoreReceivedMessage(otherGroup);
+            Assert.Equal((otherGroupId, "other-tests"), (otherGroup.Id, otherGroup.Group));
+
             foreach (var (retries, statusName, taken) in TestHost.EndCases)
             {
                 TestHost.SetState("cap.received", first.Id, statusName, retries);

@@ -51,7 +51,7 @@ namespace VelraTro.CAP.MySql.Tests
             Assert.False(await claim());
             Assert.Equal("Running", TestHost.StatusOf(table, id));
 
-            await claim();
+            Assert.True(await claim());
             Assert.Equal("Running", TestHost.StatusOf(table, id));
 
             TestHost.SetState(table, id, StatusName.Succeeded);

@@ -73,8 +73,9 @@ namespace VelraTro.CAP.MySql
             sbSql.AppendLine("INDEX `idx_expires_at`(`ExpiresAt` ASC),");
             sbSql.AppendLine("INDEX `idx_status`(`StatusName` ASC),");
             // This unique key backs the NOT EXISTS check in the store SQL, which cannot exclude
-            // concurrent inserts by itself.
-            sbSql.AppendLine("UNIQUE INDEX `idx_ide_key`(`BatchNo` ASC,`Name` ASC,`BodyMD5` ASC)");
+            // concurrent inserts by itself. Each group keeps its own row; Group is keyed by its
+            // first 188 characters so the key stays within InnoDB's 3072 bytes.
+            sbSql.AppendLine("UNIQUE INDEX `idx_ide_key`(`BatchNo` ASC,`Name` ASC,`Group`(188) ASC,`BodyMD5` ASC)");
             sbSql.AppendLine(") ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;");
             // Rows left in Running by a stopped process go back to Scheduled, since only Failed
             // and Scheduled rows are picked up again.

@@ -49,7 +49,8 @@ namespace VelraTro.CAP.MySql
 
         /// <summary>
         /// Claims the message by setting it to Running when it is Failed or Scheduled, then reports
-        /// whether it already succeeded, in one transaction.
+        /// whether it must be skipped (already succeeded or claimed by another caller), in one
+        /// transaction.
         /// </summary>
         public override async Task<bool> IsSucceededAsync(CapPublishedMessage message, CancellationToken cancellationToken = default)
         {
@@ -60,7 +61,7 @@ namespace VelraTro.CAP.MySql
             // A row already Running or Succeeded is not changed, so a second caller cannot claim
             // it again.
             strSql.AppendLine($"UPDATE `{_prefix}.published` SET `StatusName`='Running'  WHERE `Id`=@Id AND (`StatusName`='{nameof(StatusName.Failed)}' OR `StatusName`='{nameof(StatusName.Scheduled)}');");
-            strSql.AppendLine($"SELECT (CASE `StatusName` WHEN '{nameof(StatusName.Succeeded)}' THEN 1 ELSE 0 END) AS `IsSucceeded` FROM `{_prefix}.published` WHERE `Id`=@Id;");
+            strSql.AppendLine($"SELECT (CASE ROW_COUNT() WHEN 0 THEN 1 ELSE 0 END) AS `IsSucceeded` FROM `{_prefix}.published` WHERE `Id`=@Id;");
 
             using (var trans = BeginTransaction())
             {
@@ -112,7 +113,7 @@ namespace VelraTro.CAP.MySql
             var strSql = new StringBuilder();
             // Claiming resets Cost to 0 so a new run does not keep the cost of an earlier attempt.
             strSql.AppendLine($"UPDATE `{_prefix}.received` SET `StatusName`='Running',`Cost`=0  WHERE `Id`=@Id AND (`StatusName`='{nameof(StatusName.Failed)}' OR `StatusName`='{nameof(StatusName.Scheduled)}');");
-            strSql.AppendLine($"SELECT (CASE `StatusName` WHEN '{nameof(StatusName.Succeeded)}' THEN 1 ELSE 0 END) AS `IsSucceeded` FROM `{_prefix}.received` WHERE `Id`=@Id;");
+            strSql.AppendLine($"SELECT (CASE ROW_COUNT() WHEN 0 THEN 1 ELSE 0 END) AS `IsSucceeded` FROM `{_prefix}.received` WHERE `Id`=@Id;");
 
             using (var trans = BeginTransaction())
             {

@@ -123,11 +123,11 @@ namespace VelraTro.CAP.MySql.Abstractions
             sbSql.AppendFormat("SELECT @Id,'{0}',@Name,@Group,@Content,@Retries,@Added,@ExpiresAt,@BatchNo,@BodyMD5,@UserId,0,@StatusName", CapOptions.Version);
             sbSql.AppendLine();
             sbSql.AppendLine("FROM dual WHERE");
-            sbSql.AppendFormat("NOT EXISTS (SELECT `Id` FROM `{0}.received` WHERE `BatchNo`=@BatchNo AND `Name`=@Name AND `BodyMD5`=@BodyMD5)", Options.TableNamePrefix);
+            sbSql.AppendFormat("NOT EXISTS (SELECT `Id` FROM `{0}.received` WHERE `BatchNo`=@BatchNo AND `Name`=@Name AND `Group`=@Group AND `BodyMD5`=@BodyMD5)", Options.TableNamePrefix);
             sbSql.AppendLine(";");
             // Same retry limit and status filter as publishing, so only Failed or Scheduled rows
             // under FailedRetryCount are returned.
-            sbSql.AppendFormat("SELECT {0} FROM `{1}.received` WHERE `BatchNo`=@BatchNo AND `Name`=@Name AND `BodyMD5`=@BodyMD5 AND `Retries`<{2} AND (`StatusName`='{3}' OR `StatusName`='{4}');",
+            sbSql.AppendFormat("SELECT {0} FROM `{1}.received` WHERE `BatchNo`=@BatchNo AND `Name`=@Name AND `Group`=@Group AND `BodyMD5`=@BodyMD5 AND `Retries`<{2} AND (`StatusName`='{3}' OR `StatusName`='{4}');",
                 new object[]
                 {
                     MySqlStorage.ReceivedFullField,
