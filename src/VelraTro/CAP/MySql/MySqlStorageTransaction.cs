@@ -17,7 +17,6 @@ namespace VelraTro.CAP.MySql
     /// </summary>
     public class MySqlStorageTransaction : StorageTransactionBase
     {
-        private readonly IServiceProvider _provider;
         private readonly IDbConnection _dbConnection;
         private readonly string _prefix;
 
