@@ -90,7 +90,7 @@ namespace VelraTro.CAP.MySql
                 message.Content,
                 message.Retries,
                 message.Added,
-                ExpiresAt = message.ExpiresAt.HasValue ? message.ExpiresAt.GetValueOrDefault() : DateTime.Now.AddMonths(1),
+                ExpiresAt = message.ExpiresAt ?? DateTime.Now.AddMonths(1),
                 message.StatusName,
                 Delay = idempotence.Delay > TimeSpan.Zero ? idempotence.Delay.TotalMilliseconds : 0,
                 idempotence.BatchNo,

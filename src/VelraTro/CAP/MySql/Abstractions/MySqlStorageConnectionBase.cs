@@ -70,7 +70,7 @@ namespace VelraTro.CAP.MySql.Abstractions
                 message.Content,
                 message.Retries,
                 message.Added,
-                ExpiresAt = message.ExpiresAt.HasValue ? message.ExpiresAt.GetValueOrDefault() : DateTime.Now.AddMonths(1),
+                ExpiresAt = message.ExpiresAt ?? DateTime.Now.AddMonths(1),
                 message.StatusName,
                 idempotence.BatchNo,
                 idempotence.BodyMD5,
