@@ -28,7 +28,7 @@ namespace VelraTro.CAP
 
             // Resolves the same scoped publisher instance, so the callback and the publisher share
             // one transaction holder per scope.
-            services.AddScoped<ICallbackPublisher>(provider => (MySqlPublisher)provider.GetService<ICapPublisher>()!);
+            services.AddScoped<ICallbackPublisher>(provider => (MySqlPublisher)provider.GetService<ICapPublisher>());
 
             services.RemoveAll<CapTransactionBase>();
             services.AddScoped<CapTransactionBase, MySqlCapTransaction>();
