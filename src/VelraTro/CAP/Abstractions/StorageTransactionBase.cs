@@ -16,13 +16,13 @@ namespace VelraTro.CAP.Abstractions
 
         /// <summary>
         /// Claims a Scheduled or Failed message by setting it to Running, and tells whether it
-        /// already succeeded.
+        /// must be skipped (already succeeded or claimed by another caller).
         /// </summary>
         public abstract Task<bool> IsSucceededAsync(CapPublishedMessage message, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Claims a Scheduled or Failed message by setting it to Running, and tells whether it
-        /// already succeeded.
+        /// must be skipped (already succeeded or claimed by another caller).
         /// </summary>
         public abstract Task<bool> IsSucceededAsync(CapReceivedMessage message, CancellationToken cancellationToken = default);
 
