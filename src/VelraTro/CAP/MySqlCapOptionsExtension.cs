@@ -13,10 +13,10 @@ namespace VelraTro.CAP
     {
         public void AddServices(IServiceCollection services)
         {
-            // Each RemoveAll runs before the matching Add so that resolving the service returns
-            // this implementation and not an earlier one.
             services.TryAddSingleton<Abstractions.IMessagePacker, JsonMessagePacker>();
 
+            // Each RemoveAll runs before the matching Add so that resolving the service returns
+            // this implementation and not an earlier one.
             services.RemoveAll<DotNetCore.CAP.IStorage>();
             services.AddSingleton<DotNetCore.CAP.IStorage, MySqlStorage>();
 
